@@ -16,6 +16,7 @@ using Nop.Core;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Logger;
 using Nop.Services.Security;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Security;
+using MelveVo.Plugin.Misc.TrackingCodeManager.Extensions;
 
 namespace MelveVo.Plugin.Misc.TrackingCodeManager
 {

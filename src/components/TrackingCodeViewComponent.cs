@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Components
             var trackingCodesCache = await staticCacheManager.GetAsync(cacheKey, async () =>
             {
                 // are not deleted, are not archived, are published
-                var trackingCodes = await EngineContext.Current.Resolve<ITrackingCodeService>().GetAllTrackingCodesAsync(storeId, pageIndex: 0, pageSize: Int32.MaxValue - 1, showAll: false);
+                var trackingCodes = await EngineContext.Current.Resolve<ITrackingCodeService>().GetAllTrackingCodesAsync(storeId, pageIndex: 0, pageSize: Int32.MaxValue - 1, showHidden: false);
                 var trackingCodesCacheResult = new List<TrackingCodeCache>();
                 foreach (var trackingCode in trackingCodes)
                 {

@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
         private readonly IWebHelper _webHelper;
         private bool showDebugInfo;
 
-        private readonly ZENDATRALogger _zendatraLogger;
+        private readonly FNSLogger _zendatraLogger;
 
         private HttpContext httpContext;
         private IUrlHelper urlHelper;
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
             _workContext = workContext;
             _webHelper = webHelper;
             this.showDebugInfo = trackingCodeManagerSettings.showDebugInfo;
-            this._zendatraLogger = new ZENDATRALogger(this.showDebugInfo);
+            this._zendatraLogger = new FNSLogger(this.showDebugInfo);
         }
 
         private async Task LogMessageAsync(string message)

@@ -37,7 +37,7 @@ public class TrackingCodeAdminController : BaseAdminController
     private readonly TestDataPlugin _vsn;
 
     private bool showDebugInfo;
-    private readonly ZENDATRALogger _zendatraLogger;
+    private readonly FNSLogger _zendatraLogger;
 
     #endregion Fields
 
@@ -62,7 +62,7 @@ public class TrackingCodeAdminController : BaseAdminController
         _nopFileProvider = nopFileProvider;
         _vsn = new TestDataPlugin();
         showDebugInfo = _trackingCodeManagerSettings.showDebugInfo;
-        _zendatraLogger = new ZENDATRALogger(showDebugInfo);
+        _zendatraLogger = new FNSLogger(showDebugInfo);
     }
 
     #endregion

@@ -1,0 +1,4 @@
+<script>
+window.dataLayer = window.dataLayer || [];
+%TEMPLATE_DYNAMIC_CODE%
+</script>
