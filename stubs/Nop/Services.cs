@@ -533,6 +533,7 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string Group { get; set; }
         public string Version { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("FileName")]
         public string AssemblyFileName { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }

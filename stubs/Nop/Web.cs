@@ -123,7 +123,7 @@ namespace Nop.Web.Framework.Components
 
 namespace Nop.Web.Framework.Mvc.Filters
 {
-    /// <summary>Admin pages: the current customer needs the "access admin panel" right, here the Administrators role</summary>
+    /// <summary>Admin pages: the current customer needs the "access admin panel" right, here the Administrators role; others get the access denied page</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false)]
     public class AuthorizeAdminAttribute : TypeFilterAttribute
     {
@@ -145,7 +145,7 @@ namespace Nop.Web.Framework.Mvc.Filters
             public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
             {
                 if (!await _customerService.IsAdminAsync(await _workContext.GetCurrentCustomerAsync()))
-                    context.Result = new ChallengeResult();
+                    context.Result = new RedirectToActionResult("AccessDenied", "Security", new { pageUrl = context.HttpContext.Request.Path.Value, area = "" });
             }
         }
     }
