@@ -2,7 +2,9 @@
 // plug-in loading, installing and uninstalling, widget plug-ins, database schema and installation data.
 using System.Reflection;
 using System.Text.Json;
+using System.Data;
 using FluentMigrator;
+using FluentMigrator.Builders.Create.Table;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -10,6 +12,7 @@ using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Vendors;
@@ -17,6 +20,7 @@ using Nop.Core.Events;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Extensions;
+using Nop.Data.Mapping.Builders;
 using Nop.Data.Migrations;
 using Nop.Services.Catalog;
 using Nop.Services.Cms;
@@ -278,6 +282,14 @@ namespace Nop.Web.Infrastructure
             foreach (var type in EntityTypes)
                 Delete.Table(Nop.Data.Mapping.NameCompatibilityManager.GetTableName(type));
         }
+    }
+
+    /// <summary>A role's permission goes with the permission record, as nopCommerce's foreign key has it</summary>
+    public class PermissionRecordCustomerRoleMappingBuilder : NopEntityBuilder<PermissionRecordCustomerRoleMapping>
+    {
+        public override void MapEntity(CreateTableExpressionBuilder table) =>
+            table.WithColumn(nameof(PermissionRecordCustomerRoleMapping.PermissionRecordId)).AsInt32().NotNullable()
+                .ForeignKey(nameof(PermissionRecord), nameof(BaseEntity.Id)).OnDelete(Rule.Cascade);
     }
 
     /// <summary>Creates the database on the first start with what a nopCommerce installation brings</summary>

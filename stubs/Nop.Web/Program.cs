@@ -17,7 +17,7 @@ builder.Host.UseDefaultServiceProvider(options => options.ValidateScopes = false
 
 var appDataPath = builder.Configuration["AppDataPath"] ?? Path.Combine(builder.Environment.ContentRootPath, "App_Data");
 Directory.CreateDirectory(appDataPath);
-DataSettingsManager.ConnectionString = $"Data Source={Path.Combine(appDataPath, "nop.db")}";
+DataSettingsManager.ConnectionString = $"Data Source={Path.Combine(appDataPath, "nop.db")};Foreign Keys=True";
 var fileProvider = new NopFileProvider(AppContext.BaseDirectory, appDataPath);
 var pluginService = new PluginService(fileProvider);
 

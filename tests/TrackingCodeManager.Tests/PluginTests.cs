@@ -32,6 +32,7 @@ public class PluginTests
     {
         var resources = await _store.AllAsync<LocaleStringResource>();
         var permission = (await _store.AllAsync<PermissionRecord>()).SingleOrDefault(p => p.SystemName == "MelveVo.TrackingCodeManager");
+        var granted = (await _store.AllAsync<PermissionRecordCustomerRoleMapping>()).Any(m => m.PermissionRecordId == permission?.Id && m.CustomerRoleId == 1);
         var settings = await _store.AllAsync<Setting>();
         var widgetSettings = await _store.InScopeAsync(p => p.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>());
         var stored = new[]
@@ -39,6 +40,7 @@ public class PluginTests
             TableExists("ZENDATRA_TrackingCode"),
             resources.Any(r => r.ResourceName == "admin.melvevo.plugin.misc.trackingcodemanager.menu.name"),
             permission != null,
+            granted,
             settings.Any(s => s.Name.StartsWith("trackingcodemanagersettings.")),
             widgetSettings.ActiveWidgetSystemNames.Contains("MelveVo.TrackingCodeManager")
         };
@@ -53,13 +55,12 @@ public class PluginTests
         var settings = await _store.InScopeAsync(p => p.GetRequiredService<ISettingService>().LoadSettingAsync<TrackingCodeManagerSettings>());
         Assert.True(settings.Enable);
         Assert.Equal(207, settings.Version);
-        var permission = (await _store.AllAsync<PermissionRecord>()).Single(p => p.SystemName == "MelveVo.TrackingCodeManager");
-        Assert.Single(await _store.AllAsync<PermissionRecordCustomerRoleMapping>(), m => m.PermissionRecordId == permission.Id);
 
         var admin = _store.Client();
         var response = await admin.PostAsync("/Admin/Plugin/Uninstall", TestStore.Form(("systemName", "MelveVo.TrackingCodeManager")));
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.False(await PluginDataStoredAsync());
+        Assert.Empty(await _store.AllAsync<PermissionRecordCustomerRoleMapping>());
         Assert.DoesNotContain("MelveVo.Plugin.Misc", string.Join(",", (await _store.AllAsync<LocaleStringResource>()).Select(r => r.ResourceName)), StringComparison.OrdinalIgnoreCase);
 
         await admin.PostAsync("/Admin/Plugin/Install", TestStore.Form(("systemName", "MelveVo.TrackingCodeManager")));
@@ -99,8 +100,7 @@ public class PluginTests
         Assert.Contains("href=\"/Admin/TrackingCodeAdmin/List\"", page);
         Assert.Contains("href=\"/Admin/TrackingCodeSettings/Configure\"", page);
 
-        var permission = (await _store.AllAsync<PermissionRecord>()).Single(p => p.SystemName == "MelveVo.TrackingCodeManager");
-        var mapping = (await _store.AllAsync<PermissionRecordCustomerRoleMapping>()).Single(m => m.PermissionRecordId == permission.Id);
+        var mapping = (await _store.AllAsync<PermissionRecordCustomerRoleMapping>()).Single();
         await _store.InScopeAsync<object>(async p => { await p.GetRequiredService<IRepository<PermissionRecordCustomerRoleMapping>>().DeleteAsync(mapping); return null; });
         try
         {
