@@ -118,9 +118,7 @@ namespace Nop.Core.Caching
     {
         CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
-        Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
     }
 
     /// <summary>In-process cache of the stand-in store</summary>
@@ -145,23 +143,11 @@ namespace Nop.Core.Caching
             return value;
         }
 
-        public virtual Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
-        {
-            _items.TryRemove(Format(cacheKey.Key, cacheKeyParameters), out _);
-            return Task.CompletedTask;
-        }
-
         public virtual Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
         {
             prefix = Format(prefix, prefixParameters);
             foreach (var key in _items.Keys.Where(k => k.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)))
                 _items.TryRemove(key, out _);
-            return Task.CompletedTask;
-        }
-
-        public virtual Task ClearAsync()
-        {
-            _items.Clear();
             return Task.CompletedTask;
         }
     }
@@ -246,7 +232,6 @@ namespace Nop.Core.Infrastructure
         string GetFileNameWithoutExtension(string filePath);
         string ReadAllText(string path, Encoding encoding);
         Task<byte[]> ReadAllBytesAsync(string filePath);
-        Task WriteAllTextAsync(string path, string contents, Encoding encoding);
         Task AppendAllTextAsync(string path, string contents, Encoding encoding);
         void DeleteFile(string filePath);
         void CreateDirectory(string path);
@@ -277,7 +262,6 @@ namespace Nop.Core.Infrastructure
         public virtual string GetFileNameWithoutExtension(string filePath) => Path.GetFileNameWithoutExtension(filePath);
         public virtual string ReadAllText(string path, Encoding encoding) => File.ReadAllText(path, encoding);
         public virtual async Task<byte[]> ReadAllBytesAsync(string filePath) => File.Exists(filePath) ? await File.ReadAllBytesAsync(filePath) : Array.Empty<byte>();
-        public virtual Task WriteAllTextAsync(string path, string contents, Encoding encoding) => File.WriteAllTextAsync(path, contents, encoding);
         public virtual Task AppendAllTextAsync(string path, string contents, Encoding encoding) => File.AppendAllTextAsync(path, contents, encoding);
         public virtual void DeleteFile(string filePath) { if (File.Exists(filePath)) File.Delete(filePath); }
         public virtual void CreateDirectory(string path) => Directory.CreateDirectory(path);

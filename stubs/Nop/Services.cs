@@ -262,7 +262,6 @@ namespace Nop.Services.Customers
 {
     public interface ICustomerService
     {
-        Task<Customer> GetCustomerByIdAsync(int customerId);
         Task<string> GetCustomerFullNameAsync(Customer customer);
         Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer);
         Task<bool> IsInCustomerRoleAsync(Customer customer, string customerRoleSystemName);
@@ -273,19 +272,14 @@ namespace Nop.Services.Customers
 
     public class CustomerService : ICustomerService
     {
-        private readonly IRepository<Customer> _customerRepository;
         private readonly IRepository<CustomerRole> _roleRepository;
         private readonly IRepository<CustomerCustomerRoleMapping> _mappingRepository;
 
-        public CustomerService(IRepository<Customer> customerRepository, IRepository<CustomerRole> roleRepository,
-            IRepository<CustomerCustomerRoleMapping> mappingRepository)
+        public CustomerService(IRepository<CustomerRole> roleRepository, IRepository<CustomerCustomerRoleMapping> mappingRepository)
         {
-            _customerRepository = customerRepository;
             _roleRepository = roleRepository;
             _mappingRepository = mappingRepository;
         }
-
-        public virtual Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
 
         public virtual Task<string> GetCustomerFullNameAsync(Customer customer) =>
             Task.FromResult($"{customer?.FirstName} {customer?.LastName}".Trim());

@@ -44,7 +44,6 @@ namespace Nop.Web.Framework.Models
 {
     public partial record BaseNopModel
     {
-        public Dictionary<string, string> CustomProperties { get; set; } = new();
     }
 
     public partial record BaseNopEntityModel : BaseNopModel
@@ -57,16 +56,14 @@ namespace Nop.Web.Framework.Models
     {
         public int Page => Length > 0 ? Start / Length + 1 : 1;
         public int PageSize => Length;
-        public string AvailablePageSizes { get; set; }
         public string Draw { get; set; }
         public int Start { get; set; }
         public int Length { get; set; } = 10;
 
-        public void SetGridPageSize(int pageSize = 15, string availablePageSizes = "15, 25, 50")
+        public void SetGridPageSize(int pageSize = 15)
         {
             Start = 0;
             Length = pageSize;
-            AvailablePageSizes = availablePageSizes;
         }
     }
 
@@ -105,7 +102,6 @@ namespace Nop.Web.Framework.Menu
         public IList<SiteMapNode> ChildNodes { get; set; } = new List<SiteMapNode>();
         public string IconClass { get; set; }
         public bool Visible { get; set; }
-        public bool OpenUrlInNewTab { get; set; }
     }
 
     public interface IAdminMenuPlugin : Nop.Services.Plugins.IPlugin
