@@ -153,10 +153,12 @@ namespace Nop.Data
     /// <summary>Reads the column lengths that the entity's table is created with</summary>
     public class SqLiteNopDataProvider : INopDataProvider
     {
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<Type, IDictionary<string, int>> _columnsMaxLength = new();
+
         public virtual IDictionary<string, int> GetColumnsMaxLength<TEntity>() where TEntity : BaseEntity =>
-            NopEntityColumns.CreateTableExpression(typeof(TEntity)).Columns
+            _columnsMaxLength.GetOrAdd(typeof(TEntity), type => NopEntityColumns.CreateTableExpression(type).Columns
                 .Where(c => c.Type == DbType.String && c.Size is > 0 and < int.MaxValue)
-                .ToDictionary(c => c.Name, c => c.Size.Value);
+                .ToDictionary(c => c.Name, c => c.Size.Value));
     }
 }
 
@@ -170,8 +172,11 @@ namespace Nop.Data.Mapping
 
     public static class NameCompatibilityManager
     {
-        private static List<INameCompatibility> Compatibilities =>
-            NopTypeFinder.FindClassesOfType(typeof(INameCompatibility)).Select(t => (INameCompatibility)Activator.CreateInstance(t)).ToList();
+        //found once: the plug-ins' assemblies are loaded before the first table is named
+        private static readonly Lazy<List<INameCompatibility>> _compatibilities = new(() =>
+            NopTypeFinder.FindClassesOfType(typeof(INameCompatibility)).Select(t => (INameCompatibility)Activator.CreateInstance(t)).ToList());
+
+        private static List<INameCompatibility> Compatibilities => _compatibilities.Value;
 
         public static string GetTableName(Type type) =>
             Compatibilities.SelectMany(c => c.TableNames).Where(p => p.Key == type).Select(p => p.Value).FirstOrDefault() ?? type.Name;

@@ -71,11 +71,8 @@ namespace Nop.Web.Framework.Models
     public abstract partial record BasePagedListModel<T> : BaseNopModel where T : BaseNopModel
     {
         public IEnumerable<T> Data { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("draw")]
         public string Draw { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("recordsFiltered")]
         public int RecordsFiltered { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("recordsTotal")]
         public int RecordsTotal { get; set; }
     }
 }
