@@ -65,7 +65,8 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
                     lastItem = "";
 
                 var product = await _productService.GetProductByIdAsync(cartItem.ProductId);
-                var unitPrice = product.Price;
+                var (unitPrice, _, _) = await _shoppingCartService.GetUnitPriceAsync(cartItem, true);
+                (unitPrice, _) = await _taxService.GetProductPriceAsync(product, unitPrice, !trackingCode.ExcludeTax, await _workContext.GetCurrentCustomerAsync());
 
                 script.AppendLine($"{{ id: \"{await GetProductIdForTrackingCodeAsync(trackingCode, cartItem.ProductId, cartItem.AttributesXml)}\",  price: {unitPrice.ToString("0.00", CultureInfo.InvariantCulture)},  quantity: {cartItem.Quantity} }}{lastItem}");
             }

@@ -142,6 +142,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
             return await Configure();
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public async Task<IActionResult> ClearLogFile()
         {
             //check user permissions
@@ -241,6 +242,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
             return RedirectToAction("List", "TrackingCodeAdmin", new { area = AreaNames.Admin });
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public async Task<IActionResult> ClearData()
         {
             //check user permissions

@@ -855,13 +855,23 @@ namespace Nop.Services.Orders
     {
         Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0,
             int? productId = null, DateTime? createdFromUtc = null, DateTime? createdToUtc = null);
+        Task<(decimal unitPrice, decimal discountAmount, List<Discount> appliedDiscounts)> GetUnitPriceAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts = true);
     }
 
+    /// <summary>The stand-in store has no product attributes, tier prices or discounts: an item's unit price is its product's price</summary>
     public class ShoppingCartService : IShoppingCartService
     {
         private readonly IRepository<ShoppingCartItem> _itemRepository;
+        private readonly IRepository<Product> _productRepository;
 
-        public ShoppingCartService(IRepository<ShoppingCartItem> itemRepository) => _itemRepository = itemRepository;
+        public ShoppingCartService(IRepository<ShoppingCartItem> itemRepository, IRepository<Product> productRepository)
+        {
+            _itemRepository = itemRepository;
+            _productRepository = productRepository;
+        }
+
+        public virtual async Task<(decimal unitPrice, decimal discountAmount, List<Discount> appliedDiscounts)> GetUnitPriceAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts = true) =>
+            ((await _productRepository.GetByIdAsync(shoppingCartItem.ProductId))?.Price ?? 0, 0, new List<Discount>());
 
         public virtual Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0,
             int? productId = null, DateTime? createdFromUtc = null, DateTime? createdToUtc = null)

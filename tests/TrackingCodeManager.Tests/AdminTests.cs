@@ -54,7 +54,7 @@ public class AdminTests
         Assert.Equal("application/octet-stream", response.Content.Headers.ContentType?.MediaType);
         Assert.Contains("TrackingCodeViewComponent. widgetZone=head_html_tag, controller=Home, action=Index", await response.Content.ReadAsStringAsync());
 
-        response = await _admin.GetAsync("/Admin/TrackingCodeSettings/ClearLogFile");
+        response = await _admin.PostFormOfPageAsync("/Admin/TrackingCodeSettings/Configure", "/Admin/TrackingCodeSettings/ClearLogFile");
         Assert.Equal("/Admin/TrackingCodeSettings/Configure", response.Location());
         response = await _admin.GetAsync("/Admin/TrackingCodeSettings/GetLogFile");
         Assert.Equal("/Admin/TrackingCodeSettings/Configure", response.Location());
@@ -77,7 +77,12 @@ public class AdminTests
         Assert.Contains("%TEMPLATE_DYNAMIC_CODE%", codes[0].TrackingScriptBeforeEndHead);
         Assert.Contains("<noscript>", codes[2].TrackingScriptAfterStartBody);
 
+        //only the page's own form clears them: no link, nor a form of another site without the page's token
         await _admin.GetAsync("/Admin/TrackingCodeSettings/ClearData");
+        await _admin.PostAsync("/Admin/TrackingCodeSettings/ClearData", TestStore.Form());
+        Assert.Equal(4, (await CodesAsync()).Count);
+        response = await _admin.PostFormOfPageAsync("/Admin/TrackingCodeSettings/Configure", "/Admin/TrackingCodeSettings/ClearData");
+        Assert.Equal("/Admin/TrackingCodeAdmin/List", response.Location());
         Assert.Empty(await CodesAsync());
     }
 

@@ -83,10 +83,8 @@ public class PluginTests
         using (var restarted = new TestStore())
         {
             restarted.Client();
-            var version = 0;
-            for (var i = 0; i < 50 && version != 207; i++, await Task.Delay(100))
-                version = (await restarted.InScopeAsync(p => p.GetRequiredService<ISettingService>().LoadSettingAsync<TrackingCodeManagerSettings>())).Version;
-            Assert.Equal(207, version);
+            var settings = await restarted.InScopeAsync(p => p.GetRequiredService<ISettingService>().LoadSettingAsync<TrackingCodeManagerSettings>());
+            Assert.Equal(207, settings.Version);
         }
         Nop.Core.Infrastructure.EngineContext.Current = new Nop.Core.Infrastructure.NopEngine { ServiceProvider = _store.Services };
     }

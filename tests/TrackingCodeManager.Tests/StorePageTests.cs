@@ -5,6 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Tax;
+using Nop.Services.Configuration;
 using Xunit;
 
 namespace TrackingCodeManager.Tests;
@@ -53,6 +55,13 @@ public class StorePageTests : IAsyncLifetime
         });
     }
 
+    private Task SaveTaxRateAsync(decimal rate) =>
+        _store.InScopeAsync<object>(async p =>
+        {
+            await p.GetRequiredService<ISettingService>().SaveSettingAsync(new TaxSettings { DefaultTaxRate = rate });
+            return null;
+        });
+
     [Fact]
     public async Task StorePages_WriteEachCodeWithTheEventsOfThePage()
     {
@@ -79,6 +88,18 @@ public class StorePageTests : IAsyncLifetime
         page = await _admin.PageAsync("/Catalog/Search?q=shirt");
         foreach (var expected in new[] { "fbq('track', 'Search'", "search_string: 'shirt'", "gtag('event', 'view_search_results'", "event: \"viewList\"" })
             Assert.Contains(expected, page);
+        Assert.Contains(@"search_string: 'O\\\'Neil\nhat'", await _admin.PageAsync("/Catalog/Search?q=" + Uri.EscapeDataString(@"O\'Neil" + "\nhat")));
+
+        //Criteo reports the cart item's price with tax, as the code doesn't exclude it
+        await SaveTaxRateAsync(10);
+        try
+        {
+            Assert.Contains("price: 11.55,  quantity: 2", await _admin.PageAsync("/ShoppingCart/Cart"));
+        }
+        finally
+        {
+            await SaveTaxRateAsync(0);
+        }
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Domain;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -72,6 +73,17 @@ public static class HttpExtensions
         var response = await client.GetAsync(url);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return await response.Content.ReadAsStringAsync();
+    }
+
+    /// <summary>Posts a form of that page with its request verification token and cookie, as the browser does</summary>
+    public static async Task<HttpResponseMessage> PostFormOfPageAsync(this HttpClient client, string pageUrl, string actionUrl)
+    {
+        var page = await client.GetAsync(pageUrl);
+        var token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var request = new HttpRequestMessage(HttpMethod.Post, actionUrl) { Content = TestStore.Form(("__RequestVerificationToken", token)) };
+        var cookies = client.DefaultRequestHeaders.GetValues("Cookie").Concat(page.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+        request.Headers.Add("Cookie", string.Join("; ", cookies));
+        return await client.SendAsync(request);
     }
 
     public static string Location(this HttpResponseMessage response) => response.Headers.Location?.OriginalString;

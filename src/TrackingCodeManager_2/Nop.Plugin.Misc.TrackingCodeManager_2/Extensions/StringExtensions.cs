@@ -17,7 +17,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Extensions
                 return text;
             }
 
+            text = text.Replace("\\", "\\\\");
+
             text = text.Replace("'", "\\'");
+
+            text = text.Replace("\r", "\\r").Replace("\n", "\\n");
 
             text = text.Replace("<script>", "");
 

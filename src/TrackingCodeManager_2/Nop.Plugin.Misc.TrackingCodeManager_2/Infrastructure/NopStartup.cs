@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Infrastructure
             if(trackingCodeManagerSettings.Version > 0 && trackingCodeManagerSettings.Version < 200)
             {
                 // update
-                EngineContext.Current.Resolve<IWidgetPluginManager>().LoadPluginBySystemNameAsync(PluginLog.SystemName).Result?.UpdateAsync("1.42","2.00");
+                EngineContext.Current.Resolve<IWidgetPluginManager>().LoadPluginBySystemNameAsync(PluginLog.SystemName).Result?.UpdateAsync("1.42","2.00").GetAwaiter().GetResult();
             }
         }
 
