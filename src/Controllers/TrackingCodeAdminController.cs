@@ -37,7 +37,7 @@ public class TrackingCodeAdminController : BaseAdminController
     private readonly TestDataPlugin _vsn;
 
     private bool showDebugInfo;
-    private readonly FNSLogger _zendatraLogger;
+    private readonly FNSLogger _fnsLogger;
 
     #endregion Fields
 
@@ -62,7 +62,7 @@ public class TrackingCodeAdminController : BaseAdminController
         _nopFileProvider = nopFileProvider;
         _vsn = new TestDataPlugin();
         showDebugInfo = _trackingCodeManagerSettings.showDebugInfo;
-        _zendatraLogger = new FNSLogger(showDebugInfo);
+        _fnsLogger = new FNSLogger(showDebugInfo);
     }
 
     #endregion
@@ -73,7 +73,7 @@ public class TrackingCodeAdminController : BaseAdminController
     {
         if (showDebugInfo)
         {
-            await _zendatraLogger.LogMessageAsync(message);
+            await _fnsLogger.LogMessageAsync(message);
         }
     }
 

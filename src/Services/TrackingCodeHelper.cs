@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
         private readonly IWebHelper _webHelper;
         private bool showDebugInfo;
 
-        private readonly FNSLogger _zendatraLogger;
+        private readonly FNSLogger _fnsLogger;
 
         private HttpContext httpContext;
         private IUrlHelper urlHelper;
@@ -49,14 +49,14 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
             _workContext = workContext;
             _webHelper = webHelper;
             this.showDebugInfo = trackingCodeManagerSettings.showDebugInfo;
-            this._zendatraLogger = new FNSLogger(this.showDebugInfo);
+            this._fnsLogger = new FNSLogger(this.showDebugInfo);
         }
 
         private async Task LogMessageAsync(string message)
         {
             if (this.showDebugInfo)
             {
-                await _zendatraLogger.LogMessageAsync(message);
+                await _fnsLogger.LogMessageAsync(message);
             }
         }
 

@@ -90,8 +90,8 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
             companyNode.ChildNodes.Add(pluginNode);
             companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
 
-            // Configure
-            var configure = new SiteMapNode()
+            // List
+            var listNode = new SiteMapNode()
             {
                 Title = await localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Misc.TrackingCodeManager.Menu.List"),
                 ControllerName = "",
@@ -102,9 +102,9 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 SystemName = "MelveVo.TrackingCodeManager.List",
                 IconClass = "far fa-circle",
             };
-            pluginNode.ChildNodes.Add(configure);
+            pluginNode.ChildNodes.Add(listNode);
 
-            var configure1 = new SiteMapNode()
+            var configureNode = new SiteMapNode()
             {
                 Title = await localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Misc.TrackingCodeManager.Menu.Configure"),
                 ControllerName = "",
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 SystemName = "MelveVo.TrackingCodeManager.Configure",
                 IconClass = "far fa-circle",
             };
-            pluginNode.ChildNodes.Add(configure1);
+            pluginNode.ChildNodes.Add(configureNode);
         
         }
         public override async Task InstallAsync()
@@ -168,20 +168,20 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
         public override async Task UpdateAsync(string currentVersion, string targetVersion)
         {
             var settingService = EngineContext.Current.Resolve<ISettingService>();
-            var TrackingCodeManagerSettings = EngineContext.Current.Resolve<TrackingCodeManagerSettings>();
-            if (TrackingCodeManagerSettings.Version < 112)
+            var trackingCodeManagerSettings = EngineContext.Current.Resolve<TrackingCodeManagerSettings>();
+            if (trackingCodeManagerSettings.Version < 112)
             {
-                TrackingCodeManagerSettings.Version = 112;
-                await settingService.SaveSettingAsync(TrackingCodeManagerSettings);
+                trackingCodeManagerSettings.Version = 112;
+                await settingService.SaveSettingAsync(trackingCodeManagerSettings);
 
                 //install permissions
                 var permissionService = EngineContext.Current.Resolve<IPermissionService>();
                 await permissionService.InstallPermissionsAsync(new TrackingCodeManagerPermissionProvider());
             }
-            if (TrackingCodeManagerSettings.Version < 207)
+            if (trackingCodeManagerSettings.Version < 207)
             {
-                TrackingCodeManagerSettings.Version = 207;
-                await settingService.SaveSettingAsync(TrackingCodeManagerSettings);
+                trackingCodeManagerSettings.Version = 207;
+                await settingService.SaveSettingAsync(trackingCodeManagerSettings);
                 await InstallLocaleResources.UpdateAsync();
             }
         }

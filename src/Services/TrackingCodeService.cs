@@ -11,15 +11,15 @@ public class TrackingCodeService : ITrackingCodeService
 {
     #region Fields
 
-    private readonly IRepository<TrackingCode> _trackingCodeMapRepository;
+    private readonly IRepository<TrackingCode> _trackingCodeRepository;
 
     #endregion
 
     #region Ctor
 
-    public TrackingCodeService(IRepository<TrackingCode> trackingCodeMapRepository)
+    public TrackingCodeService(IRepository<TrackingCode> trackingCodeRepository)
     {
-        _trackingCodeMapRepository = trackingCodeMapRepository;
+        _trackingCodeRepository = trackingCodeRepository;
     }
 
     #endregion
@@ -37,7 +37,7 @@ public class TrackingCodeService : ITrackingCodeService
     public virtual async Task<IPagedList<TrackingCode>> GetAllTrackingCodesAsync(int storeId = 0, int pageIndex = 0,
         int pageSize = int.MaxValue - 1, bool showHidden = false)
     {
-        return await _trackingCodeMapRepository.GetAllPagedAsync(query =>
+        return await _trackingCodeRepository.GetAllPagedAsync(query =>
             {
                 if (!showHidden) query = query.Where(c => c.Published);
 
@@ -62,7 +62,7 @@ public class TrackingCodeService : ITrackingCodeService
         if (trackingCode == null)
             throw new ArgumentNullException(nameof(trackingCode));
 
-        await _trackingCodeMapRepository.InsertAsync(trackingCode);
+        await _trackingCodeRepository.InsertAsync(trackingCode);
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public class TrackingCodeService : ITrackingCodeService
         if (trackingCodeId == 0)
             return null;
 
-        return await _trackingCodeMapRepository.GetByIdAsync(trackingCodeId, cache => default);
+        return await _trackingCodeRepository.GetByIdAsync(trackingCodeId, cache => default);
     }
 
     /// <summary>
@@ -87,7 +87,7 @@ public class TrackingCodeService : ITrackingCodeService
         if (trackingCode == null)
             throw new ArgumentNullException(nameof(trackingCode));
 
-        await _trackingCodeMapRepository.UpdateAsync(trackingCode);
+        await _trackingCodeRepository.UpdateAsync(trackingCode);
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ public class TrackingCodeService : ITrackingCodeService
         if (trackingCode == null)
             throw new ArgumentNullException(nameof(trackingCode));
 
-        await _trackingCodeMapRepository.DeleteAsync(trackingCode);
+        await _trackingCodeRepository.DeleteAsync(trackingCode);
     }
 
     #endregion
