@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Text;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Extensions;
 using MelveVo.Plugin.Misc.TrackingCodeManager.Domain;
+using MelveVo.Plugin.Misc.TrackingCodeManager.Infrastructure.Cache;
 
 namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
 {
@@ -28,8 +29,6 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
     [Area("Admin")]
     public class TrackingCodeSettingsController : BasePluginController
     {
-        const string TRACKINGCODE_PATTERN_KEY = "MelveVo.TrackingCodeManager.";
-
         private readonly ISettingService _settingService;
         private readonly ITrackingCodeService _trackingCodeService;
         private readonly IPermissionService _permissionService;
@@ -134,7 +133,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
             TrackingCodeManagerSettings trackingCodeManagerSettings = await _settingService.LoadSettingAsync<TrackingCodeManagerSettings>();
             TrackingCodeManagerSettings newTrackingCodeManagerSettings = model.ToSettings<TrackingCodeManagerSettings,TrackingCodeManagerSettingsModel>(trackingCodeManagerSettings);
             await _settingService.SaveSettingAsync(newTrackingCodeManagerSettings);
-            await _cacheManager.RemoveByPrefixAsync(TRACKINGCODE_PATTERN_KEY);
+            await _cacheManager.RemoveByPrefixAsync(ModelCacheEventConsumer.TRACKINGCODE_PATTERN_KEY);
             await _vsn.RefreshRegisterAsync();
 
             SuccessNotification(await _localizationService.GetResourceAsync("Admin.Configuration.Updated"));

@@ -1,3 +1,5 @@
+using MelveVo.Plugin.Misc.TrackingCodeManager.Domain;
+
 namespace MelveVo.Plugin.Misc.TrackingCodeManager.Extensions
 {
     public static class TypeTagExtensions
@@ -16,28 +18,30 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Extensions
                 case TypeTag.GoogleAdsConversionTracking:
                     ints = new List<int>
                     {
-                        15, 11, 14
+                        (int)PageType.InitiateCheckout, (int)PageType.AddToCart, (int)PageType.OrderCompleted
                     };
                     break;
 
                 case TypeTag.GoogleAdsEnhancedConversion:
                     ints = new List<int>
                     {
-                        14
+                        (int)PageType.OrderCompleted
                     };
                     break;
 
                 case TypeTag.GoogleTagManagerConversionTracking:
                     ints = new List<int>
                     {
-                        14
+                        (int)PageType.OrderCompleted
                     };
                     break;
 
                 case TypeTag.GoogleAdsTag:
                     ints = new List<int>
                     {
-                        1, 2, 3, 4, 10, 11, 14
+                        (int)PageType.Products, (int)PageType.Categories, (int)PageType.Manufactures,
+                        (int)PageType.Vendors, (int)PageType.Search, (int)PageType.AddToCart,
+                        (int)PageType.OrderCompleted
                     };
                     break;
 
@@ -45,7 +49,10 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Extensions
                 case TypeTag.GoogleDynamicRemarketing:
                     ints = new List<int>
                     {
-                        1, 2, 3, 4, 10, 16, 11, 12, 13, 15, 14, 30, 17, 18
+                        (int)PageType.Products, (int)PageType.Categories, (int)PageType.Manufactures,
+                        (int)PageType.Vendors, (int)PageType.Search, (int)PageType.HomePage, (int)PageType.AddToCart,
+                        (int)PageType.AddToWishlist, (int)PageType.CompleteRegistration, (int)PageType.InitiateCheckout,
+                        (int)PageType.OrderCompleted, (int)PageType.Articles, (int)PageType.News, (int)PageType.Blogs
                     };
                     break;
 
@@ -57,27 +64,31 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Extensions
                 case TypeTag.TwitterPixel:
                     ints = new List<int>
                     {
-                        9999
+                        (int)PageType.AllPages
                     };
                     break;
 
                 case TypeTag.CriteoOneTag:
                     ints = new List<int>
                     {
-                        16, 2, 3, 4, 14, 10, 1, 11
+                        (int)PageType.HomePage, (int)PageType.Categories, (int)PageType.Manufactures,
+                        (int)PageType.Vendors, (int)PageType.OrderCompleted, (int)PageType.Search,
+                        (int)PageType.Products, (int)PageType.AddToCart
                     };
                     break;
                 case TypeTag.Linkwise:
                     ints = new List<int>
                     {
-                        16, 2, 3, 4, 14, 10, 1, 11, 15
+                        (int)PageType.HomePage, (int)PageType.Categories, (int)PageType.Manufactures,
+                        (int)PageType.Vendors, (int)PageType.OrderCompleted, (int)PageType.Search,
+                        (int)PageType.Products, (int)PageType.AddToCart, (int)PageType.InitiateCheckout
                     };
                     break;
 
                 default:
                     ints = new List<int>
                     {
-                        14
+                        (int)PageType.OrderCompleted
                     };
                     break;
             }

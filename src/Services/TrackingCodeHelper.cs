@@ -74,9 +74,9 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
 
         private async Task<string> SaveProductListAsync(TrackingCodeCache tr)
         {
-            if (httpContext.Items.ContainsKey("trackingcodemanagerproducts") && httpContext.Items["trackingcodemanagerproducts"] != null)
+            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextProducts) && httpContext.Items[TrackingCodeDefaults.HttpContextProducts] != null)
             {
-                List<ProductImpression> productImpressions = (List<ProductImpression>)httpContext.Items["trackingcodemanagerproducts"];
+                List<ProductImpression> productImpressions = (List<ProductImpression>)httpContext.Items[TrackingCodeDefaults.HttpContextProducts];
                 if (productImpressions.Any())
                 {
 
@@ -239,11 +239,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                         if (httpContext != null)
                         {
 
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is SearchModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is SearchModel)
                                 {
-                                    SearchModel searchmodel = (SearchModel)httpContext.Items["trackingcodemanagermodel"];
+                                    SearchModel searchmodel = (SearchModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     tempScript.AppendLine(await pixelHelper.GetSearchPageScriptAsync(tr, searchmodel));
                                 }
                             }
@@ -254,11 +254,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     {
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is ProductDetailsModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is ProductDetailsModel)
                                 {
-                                    ProductDetailsModel productmodel = (ProductDetailsModel)httpContext.Items["trackingcodemanagermodel"];
+                                    ProductDetailsModel productmodel = (ProductDetailsModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     tempScript.AppendLine(await pixelHelper.GetProductViewPageAsync(tr, productmodel));
                                 }
                             }
@@ -271,11 +271,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
 
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is CategoryModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is CategoryModel)
                                 {
-                                    CategoryModel categorymodel = (CategoryModel)httpContext.Items["trackingcodemanagermodel"];
+                                    CategoryModel categorymodel = (CategoryModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     tempScript.AppendLine(await pixelHelper.GetCategoryViewPageAsync(tr, categorymodel));
                                 }
                             }
@@ -287,11 +287,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     {
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is ProductsByTagModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is ProductsByTagModel)
                                 {
-                                    ProductsByTagModel productsbytagmodel = (ProductsByTagModel)httpContext.Items["trackingcodemanagermodel"];
+                                    ProductsByTagModel productsbytagmodel = (ProductsByTagModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     tempScript.AppendLine(await pixelHelper.GetProductsByTagViewPageAsync(tr, productsbytagmodel));
                                 }
                             }
@@ -304,11 +304,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     {
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is ManufacturerModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is ManufacturerModel)
                                 {
-                                    ManufacturerModel manufacturermodel = (ManufacturerModel)httpContext.Items["trackingcodemanagermodel"];
+                                    ManufacturerModel manufacturermodel = (ManufacturerModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
 
                                     tempScript.AppendLine(await pixelHelper.GetManufacturerViewPageAsync(tr, manufacturermodel));
                                 }
@@ -324,11 +324,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
 
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is VendorModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is VendorModel)
                                 {
-                                    VendorModel vendormodel = (VendorModel)httpContext.Items["trackingcodemanagermodel"];
+                                    VendorModel vendormodel = (VendorModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
 
                                     tempScript.AppendLine(await pixelHelper.GetVendorViewPageAsync(tr, vendormodel));
                                 }
@@ -344,11 +344,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                         if (httpContext != null)
                         {
 
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is Nop.Web.Models.Checkout.CheckoutCompletedModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is Nop.Web.Models.Checkout.CheckoutCompletedModel)
                                 {
-                                    Nop.Web.Models.Checkout.CheckoutCompletedModel checkoutmodel = (Nop.Web.Models.Checkout.CheckoutCompletedModel)httpContext.Items["trackingcodemanagermodel"];
+                                    Nop.Web.Models.Checkout.CheckoutCompletedModel checkoutmodel = (Nop.Web.Models.Checkout.CheckoutCompletedModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     orderid = checkoutmodel.OrderId;
                                 }
                             }
@@ -358,11 +358,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     {
                         if (httpContext != null)
                         {
-                            if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                            if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                             {
-                                if (httpContext.Items["trackingcodemanagermodel"] is Nop.Web.Models.Order.OrderDetailsModel)
+                                if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is Nop.Web.Models.Order.OrderDetailsModel)
                                 {
-                                    Nop.Web.Models.Order.OrderDetailsModel orderdetailmodel = (Nop.Web.Models.Order.OrderDetailsModel)httpContext.Items["trackingcodemanagermodel"];
+                                    Nop.Web.Models.Order.OrderDetailsModel orderdetailmodel = (Nop.Web.Models.Order.OrderDetailsModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
                                     orderid = orderdetailmodel.Id;
                                 }
                             }
@@ -713,11 +713,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                 if ((pageType == PageType.Products || tr.PageTypeIds.Contains((int)PageType.Products)) && httpContext != null)
                 {
 
-                    if (httpContext.Items.ContainsKey("trackingcodemanagermodel") && httpContext.Items["trackingcodemanagermodel"] != null)
+                    if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                     {
-                        if (httpContext.Items["trackingcodemanagermodel"] is Nop.Web.Models.Catalog.ProductDetailsModel)
+                        if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is Nop.Web.Models.Catalog.ProductDetailsModel)
                         {
-                            Nop.Web.Models.Catalog.ProductDetailsModel productmodel = (Nop.Web.Models.Catalog.ProductDetailsModel)httpContext.Items["trackingcodemanagermodel"];
+                            Nop.Web.Models.Catalog.ProductDetailsModel productmodel = (Nop.Web.Models.Catalog.ProductDetailsModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
 
                             if (templatedynamiccode.Contains("%ProductId%"))
                             {

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.TrackingCodeManager.Domain;
+using MelveVo.Plugin.Misc.TrackingCodeManager.Infrastructure.Cache;
 using Nop.Services.Caching;
 
 namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services.Caching;
@@ -10,6 +11,6 @@ public class TrackingCodeCacheEventConsumer : CacheEventConsumer<TrackingCode>
 {
     protected override async Task ClearCacheAsync(TrackingCode entity)
     {
-        await RemoveByPrefixAsync("MelveVo.TrackingCodeManager.");
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.TRACKINGCODE_PATTERN_KEY);
     }
 }

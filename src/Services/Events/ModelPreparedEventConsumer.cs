@@ -36,11 +36,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 return;
 
             var pp = new List<ProductImpression>();
-            if (_httpContextAccessor.HttpContext.Items.ContainsKey("trackingcodemanagerproducts"))
+            if (_httpContextAccessor.HttpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextProducts))
             {
-                if (_httpContextAccessor.HttpContext.Items["trackingcodemanagerproducts"] != null && _httpContextAccessor.HttpContext.Items["trackingcodemanagerproducts"] is List<ProductImpression>)
+                if (_httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] != null && _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] is List<ProductImpression>)
                 {
-                    pp = (List<ProductImpression>)_httpContextAccessor.HttpContext.Items["trackingcodemanagerproducts"];
+                    pp = (List<ProductImpression>)_httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts];
                 }
             }
 
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 }
             }
 
-            _httpContextAccessor.HttpContext.Items["trackingcodemanagerproducts"] = pp;
+            _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] = pp;
         }
 
         #endregion
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 || model is SearchModel
                 )
             {
-                _httpContextAccessor.HttpContext.Items["trackingcodemanagermodel"] = model;
+                _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextID] = model;
                 if (model is CategoryModel)
                 {
                     AddToProductImpressions(((CategoryModel)model).FeaturedProducts);
