@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Controllers
 
         private string GetViewName(string viewname)
         {
-            return($"~/Plugins/MelveVo.TrackingCodeManager/Views/TrackingCodeSettings/{viewname}.cshtml");
+            return $"~/Plugins/MelveVo.TrackingCodeManager/Views/TrackingCodeSettings/{viewname}.cshtml";
         }
 
         private void ErrorNotification(string message, bool encode = true)

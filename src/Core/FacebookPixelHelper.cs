@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             script.AppendLine("content_name: '{0}',".FormatWith(FixIllegalJavaScriptChars(model.Name)));
             if (model.DisplayCategoryBreadcrumb && model.CategoryBreadcrumb.Count > 1)
             {
-                var categoriesList = string.Join(" > ", model.CategoryBreadcrumb.Take(model.CategoryBreadcrumb.Count - 1).Select(c => string.Format("{0}",c.Name)).ToList());
+                var categoriesList = string.Join(" > ", model.CategoryBreadcrumb.Take(model.CategoryBreadcrumb.Count - 1).Select(c => c.Name).ToList());
                 script.AppendLine("content_category: '{0}',".FormatWith(FixIllegalJavaScriptChars(categoriesList)));
             }
 
@@ -281,7 +281,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             }
 
             var firstElement = true;
-            script.AppendLine("contents: [".FormatWith());
+            script.AppendLine("contents: [");
             foreach (var oItem in orderItems)
             {
                 if (oItem != null)
@@ -306,7 +306,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
                 }
             }
             script.AppendLine("");
-            script.AppendLine("],".FormatWith());
+            script.AppendLine("],");
 
             script.AppendLine("content_type: 'product',");
             script.AppendLine("value: {0},".FormatWith(orderTotalInCustomerCurrency.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)));

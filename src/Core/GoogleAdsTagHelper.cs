@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core;
 
 public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
 {
-    #region Methodes
+    #region Utilities
 
     private async Task<string> CreateViewItemListAsync(TrackingCodeCache trackingCode, IList<ProductOverviewModel> products, string eventtag = "ads_view_item_list")
     {
@@ -42,7 +42,7 @@ public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
     }
     #endregion
 
-    #region Methodes
+    #region Methods
 
     public override async Task<string> GetShoppingCartTotalAsync(TrackingCodeCache trackingCode, ShoppingCartType shoppingCart)
     {
@@ -53,7 +53,7 @@ public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
 
         var script = new StringBuilder();
 
-        script.AppendLine($"gtag('event', '{"ads_add_to_cart"}',{{");
+        script.AppendLine("gtag('event', 'ads_add_to_cart',{");
         script.AppendLine("'items': [");
 
         var firstelement = true;
@@ -75,17 +75,11 @@ public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
 
         return script.ToString();
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetSearchPageScriptAsync(TrackingCodeCache trackingCode, SearchModel model)
     {
         return await CreateViewItemListAsync(trackingCode, model.CatalogProductsModel.Products, "ads_view_search_results");
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetProductViewPageAsync(TrackingCodeCache trackingCode, ProductDetailsModel model)
     {
@@ -103,33 +97,21 @@ public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
 
         return script.ToString();
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetCategoryViewPageAsync(TrackingCodeCache trackingCode, CategoryModel model)
     {
         return await CreateViewItemListAsync(trackingCode, model.CatalogProductsModel.Products);
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetManufacturerViewPageAsync(TrackingCodeCache trackingCode, ManufacturerModel model)
     {
         return await CreateViewItemListAsync(trackingCode, model.CatalogProductsModel.Products);
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetVendorViewPageAsync(TrackingCodeCache trackingCode, VendorModel model)
     {
         return await CreateViewItemListAsync(trackingCode, model.CatalogProductsModel.Products);
     }
-    #endregion
-
-    #region Methodes
 
     public override async Task<string> GetOrderCompletedPageAsync(TrackingCodeCache trackingCode, int orderId)
     {

@@ -204,12 +204,12 @@ public class LinkwiseHelper : PixelAbstractHelper, ILinkwiseHelper
         if (order == null)
             return "";
 
-        var script = new System.Text.StringBuilder();
+        var script = new StringBuilder();
 
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         if (orderItems.Any())
         {
-            StringBuilder noscript = new System.Text.StringBuilder();
+            StringBuilder noscript = new StringBuilder();
             var trackingCodeData = await EngineContext.Current.Resolve<ITrackingCodeService>().GetTrackingCodeByIdAsync(trackingCode.Id);
             noscript.Append("<noscript>");
             noscript.AppendLine("<img src=\"//go.linkwi.se/delivery/acl.php?program=" + trackingCodeData.MerchantId + "&amp;decimal=.&amp;");
@@ -217,7 +217,7 @@ public class LinkwiseHelper : PixelAbstractHelper, ILinkwiseHelper
 
             if (order.CustomerCurrencyCode == "EUR")
             {
-                script.AppendLine($"lw(\"setCurrency\", \"{978}\");");
+                script.AppendLine("lw(\"setCurrency\", \"978\");");
             }
 
             var i = 0;
@@ -243,7 +243,7 @@ public class LinkwiseHelper : PixelAbstractHelper, ILinkwiseHelper
 
                 if (tax != decimal.Zero)
                 {
-                    couponPrice = Math.Round(couponPrice / ((decimal)1 + tax / 100), 2);
+                    couponPrice = Math.Round(couponPrice / (1 + tax / 100), 2);
                 }
             }
 

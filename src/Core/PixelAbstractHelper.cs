@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
 
         protected string GetHttpProtocol()
         {
-            return _webHelper.IsCurrentConnectionSecured() ? Uri.UriSchemeHttps : Uri.UriSchemeHttp; ;
+            return _webHelper.IsCurrentConnectionSecured() ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
         }
 
         protected async Task<IList<ShoppingCartItem>> GetShoppingCartAsync(ShoppingCartType shoppingCart)

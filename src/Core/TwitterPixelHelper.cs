@@ -73,7 +73,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
         }
 
         //product Ids
-        if ((model.CatalogProductsModel.Products.Any()))
+        if (model.CatalogProductsModel.Products.Any())
         {
             //get product Id Keys
             var productIds = await GetProductIdKeys(trackingCode, model.CatalogProductsModel.Products.Take(TWITTER_MAX_PRODUCTS).Select(c => new ProductKeyAttribute
@@ -107,7 +107,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
         //grouped products
         var productIds = new List<string>();
         string contenttype = "product";
-        if ((model.AssociatedProducts.Any()))
+        if (model.AssociatedProducts.Any())
         {
             foreach (var p in model.AssociatedProducts)
             {
@@ -163,7 +163,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
         //breadcrumb
         if (model.DisplayCategoryBreadcrumb && model.CategoryBreadcrumb.Count > 1)
         {
-            var breadcrumb = string.Join(" > ", model.CategoryBreadcrumb.Take(model.CategoryBreadcrumb.Count - 1).Select(c => $"{c.Name}").ToList());
+            var breadcrumb = string.Join(" > ", model.CategoryBreadcrumb.Take(model.CategoryBreadcrumb.Count - 1).Select(c => c.Name).ToList());
             script.AppendLine($"content_category: '{FixIllegalJavaScriptChars(breadcrumb)}',");
         }
 
@@ -300,7 +300,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
 
         //one line in the script is for one Content
         bool firstElement = true;
-        script.AppendLine($"contents: [");
+        script.AppendLine("contents: [");
         foreach (var oneItem in orderItems)
         {
             if (oneItem != null)
@@ -326,7 +326,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
         }
 
         script.AppendLine("");
-        script.AppendLine($"],");
+        script.AppendLine("],");
 
         script.AppendLine("content_type: 'product',");
         script.AppendLine($"value: {orderTotalInCustomerCurrency.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},");

@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     StringBuilder tempScript = new StringBuilder();
                     tempScript.AppendLine("<script>");
                     tempScript.AppendLine(string.Format("FaceBookCurrencyCode = '{0}'", (await _workContext.GetWorkingCurrencyAsync()).CurrencyCode));
-                    tempScript.AppendLine(string.Format("FaceBookProductImpressions = ["));
+                    tempScript.AppendLine("FaceBookProductImpressions = [");
 
                     bool firstInput = true;
                     foreach (var pi in productImpressions)
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                         }
                         else
                         {
-                            tempScript.AppendLine(string.Format("  'price': '0.00',"));
+                            tempScript.AppendLine("  'price': '0.00',");
                         }
                         tempScript.AppendLine(string.Format("  'url': '{0}{1}',", _webHelper.GetStoreLocation(), FixIllegalJavaScriptChars(pi.Url)));
 
@@ -235,7 +235,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                     tempScript.AppendLine(await pixelHelper.GetShoppingCartTotalAsync(tr, ShoppingCartType.Wishlist));
                     break;
                 case PageType.Search:
-                    if (CheckControllerAndAction("Catalog", "Search", true) || CheckControllerAndAction("Catalog7Spikes", "AjaxFiltersSearch", true) || CheckControllerAndAction("SpeedFilters", "SearchPage", true) || CheckControllerAndAction("Catalog7Spikes", "AjaxFiltersSearch", true))
+                    if (CheckControllerAndAction("Catalog", "Search", true) || CheckControllerAndAction("Catalog7Spikes", "AjaxFiltersSearch", true) || CheckControllerAndAction("SpeedFilters", "SearchPage", true))
                         if (httpContext != null)
                         {
 
@@ -596,7 +596,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                 string phonenumber = "";
                 if (customer != null)
                 {
-                    phonenumber = await _genericAttributeService.GetAttributeAsync<string>(customer, Nop.Core.Domain.Customers.NopCustomerDefaults.PhoneAttribute);
+                    phonenumber = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.PhoneAttribute);
                 }
                 templatedynamiccode = templatedynamiccode.Replace("%CustomerPhoneNumber%", FixIllegalJavaScriptChars(phonenumber));
             }
@@ -715,9 +715,9 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
 
                     if (httpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextID) && httpContext.Items[TrackingCodeDefaults.HttpContextID] != null)
                     {
-                        if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is Nop.Web.Models.Catalog.ProductDetailsModel)
+                        if (httpContext.Items[TrackingCodeDefaults.HttpContextID] is ProductDetailsModel)
                         {
-                            Nop.Web.Models.Catalog.ProductDetailsModel productmodel = (Nop.Web.Models.Catalog.ProductDetailsModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
+                            ProductDetailsModel productmodel = (ProductDetailsModel)httpContext.Items[TrackingCodeDefaults.HttpContextID];
 
                             if (templatedynamiccode.Contains("%ProductId%"))
                             {
@@ -727,8 +727,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
                             {
                                 if (productmodel.ProductPrice != null)
                                 {
-                                    decimal price = (productmodel.ProductPrice.PriceValue);
-                                    productprice = price.ToString("0.00", CultureInfo.InvariantCulture);
+                                    productprice = productmodel.ProductPrice.PriceValue.ToString("0.00", CultureInfo.InvariantCulture);
                                 }
                             }
                             if (templatedynamiccode.Contains("%ProductName%"))
