@@ -297,11 +297,11 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
                     script.AppendLine("{");
                     script.AppendLine("'id': '{0}',".FormatWith(await GetProductIdForTrackingCodeAsync(trackingCode, oItem.ProductId, oItem.AttributesXml)));
                     script.AppendLine("'quantity': {0},".FormatWith(oItem.Quantity));
-                    var priceInclTaxCurrency = new System.Globalization.CultureInfo("en-US"); //must use "en-US"
-                    var priceInclTax = trackingCode.ExcludeTax ? oItem.UnitPriceExclTax : oItem.UnitPriceInclTax;
-                    var unitPriceInclTaxInCustomerCurrency = _currencyService.ConvertCurrency(priceInclTax, order.CurrencyRate);
+                    var usCulture = new System.Globalization.CultureInfo("en-US"); //must use "en-US"
+                    var unitPrice = trackingCode.ExcludeTax ? oItem.UnitPriceExclTax : oItem.UnitPriceInclTax;
+                    var unitPriceInCustomerCurrency = _currencyService.ConvertCurrency(unitPrice, order.CurrencyRate);
 
-                    script.AppendLine("'item_price': {0}".FormatWith(unitPriceInclTaxInCustomerCurrency.ToString("0.00", priceInclTaxCurrency)));
+                    script.AppendLine("'item_price': {0}".FormatWith(unitPriceInCustomerCurrency.ToString("0.00", usCulture)));
                     script.Append("}");
                 }
             }

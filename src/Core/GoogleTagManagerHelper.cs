@@ -407,19 +407,19 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             script.AppendLine("order_discounts_applied_list.push(");
 
             var discountUsageHistories = await _discountService.GetAllDiscountUsageHistoryAsync(orderId: order.Id);
-            foreach (var ducountItem in discountUsageHistories)
+            foreach (var discountUsageHistory in discountUsageHistories)
             {
-                var discounts = await _discountService.GetDiscountByIdAsync(ducountItem.DiscountId);
-                if (discounts != null)
+                var discount = await _discountService.GetDiscountByIdAsync(discountUsageHistory.DiscountId);
+                if (discount != null)
                 {
                     var lastItem = ",";
-                    if (discountUsageHistories.IndexOf(ducountItem) == discountUsageHistories.Count - 1)
+                    if (discountUsageHistories.IndexOf(discountUsageHistory) == discountUsageHistories.Count - 1)
                     {
                         lastItem = "";
                     }
 
                     script.AppendLine(
-                        $"     {{ id: '{discounts.Id}', discount_name: '{FixIllegalJavaScriptChars(discounts.Name)}', discount_type: '{(discounts.UsePercentage ? "percent" : "amount")}', discount_code: '{(discounts.RequiresCouponCode ? FixIllegalJavaScriptChars(discounts.CouponCode) : "")}'}}{lastItem}");
+                        $"     {{ id: '{discount.Id}', discount_name: '{FixIllegalJavaScriptChars(discount.Name)}', discount_type: '{(discount.UsePercentage ? "percent" : "amount")}', discount_code: '{(discount.RequiresCouponCode ? FixIllegalJavaScriptChars(discount.CouponCode) : "")}'}}{lastItem}");
                 }
             }
 
@@ -458,8 +458,8 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             script.AppendLine($"    'transactionTax': {orderTaxInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)},");
             var orderShippingInclTaxInCustomerCurrency = _currencyService.ConvertCurrency(trackingCode.ExcludeTax ? order.OrderShippingExclTax : order.OrderShippingInclTax, order.CurrencyRate);
             script.AppendLine($"    'transactionShipping': {orderShippingInclTaxInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)},");
-            var OrderSubTotalDiscount = _currencyService.ConvertCurrency(trackingCode.ExcludeTax ? order.OrderSubTotalDiscountExclTax : order.OrderSubTotalDiscountInclTax, order.CurrencyRate);
-            script.AppendLine($"    'transactionSubTotalDiscount': {OrderSubTotalDiscount.ToString("0.00", CultureInfo.InvariantCulture)},");
+            var orderSubTotalDiscount = _currencyService.ConvertCurrency(trackingCode.ExcludeTax ? order.OrderSubTotalDiscountExclTax : order.OrderSubTotalDiscountInclTax, order.CurrencyRate);
+            script.AppendLine($"    'transactionSubTotalDiscount': {orderSubTotalDiscount.ToString("0.00", CultureInfo.InvariantCulture)},");
             var orderDiscountInCustomerCurrency = _currencyService.ConvertCurrency(order.OrderDiscount, order.CurrencyRate);
             script.AppendLine($"    'transactionDiscount': {orderDiscountInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)},");
             script.AppendLine("    'transactionProducts': [");

@@ -223,8 +223,8 @@ public class LinkwiseHelper : PixelAbstractHelper, ILinkwiseHelper
             var i = 0;
             foreach (var item in orderItems)
             {
-                var unitPriceExclTax = trackingCode.ExcludeTax ? item.UnitPriceExclTax : item.UnitPriceInclTax;
-                var unitPriceInCustomerCurrency = _currencyService.ConvertCurrency(unitPriceExclTax, order.CurrencyRate);
+                var unitPrice = trackingCode.ExcludeTax ? item.UnitPriceExclTax : item.UnitPriceInclTax;
+                var unitPriceInCustomerCurrency = _currencyService.ConvertCurrency(unitPrice, order.CurrencyRate);
 
                 script.Append("lw(\"addItem\", {");
                 script.Append($" id:\"{await GetProductIdForTrackingCodeAsync(trackingCode, item.ProductId, item.AttributesXml)}\", price:{unitPriceInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)}, quantity: \"{item.Quantity}\",payout: \"1\"");

@@ -390,9 +390,9 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
         #endregion
         #region Public Methods
 
-        public virtual void Init(IUrlHelper urlHelperp)
+        public virtual void Init(IUrlHelper urlHelper)
         {
-            urlHelper = urlHelperp;
+            this.urlHelper = urlHelper;
         }//Init
 
         public virtual Task<string> GetShoppingCartTotalAsync(TrackingCodeCache trackingCode, ShoppingCartType shoppingCart)

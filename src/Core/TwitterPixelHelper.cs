@@ -318,9 +318,9 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
                 script.AppendLine($"'id': '{await GetProductIdForTrackingCodeAsync(trackingCode, oneItem.ProductId, oneItem.AttributesXml)}',");
                 script.AppendLine($"'quantity': {oneItem.Quantity},");
                 var format = new System.Globalization.CultureInfo("en-US");
-                var unitPriceExclTax = trackingCode.ExcludeTax ? oneItem.UnitPriceExclTax : oneItem.UnitPriceInclTax;
-                var unitPriceExclTaxInCustomerCurrency = _currencyService.ConvertCurrency(unitPriceExclTax, order.CurrencyRate);
-                script.AppendLine($"'item_price': {unitPriceExclTaxInCustomerCurrency.ToString("0.00", format)}");
+                var unitPrice = trackingCode.ExcludeTax ? oneItem.UnitPriceExclTax : oneItem.UnitPriceInclTax;
+                var unitPriceInCustomerCurrency = _currencyService.ConvertCurrency(unitPrice, order.CurrencyRate);
+                script.AppendLine($"'item_price': {unitPriceInCustomerCurrency.ToString("0.00", format)}");
                 script.Append("}");
             }
         }

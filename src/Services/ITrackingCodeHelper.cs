@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
 {
     public interface ITrackingCodeHelper
     {
-        void Init(HttpContext httpContext, string controllername, string actionname, IUrlHelper urlHelperp);
+        void Init(HttpContext httpContext, string controllername, string actionname, IUrlHelper urlHelper);
 
         PageType GetCurrentPageType(string widgetZone);
 

@@ -562,12 +562,12 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Services
         }
 
 
-        public virtual void Init(HttpContext httpContext, string controllername, string actionname, IUrlHelper urlHelperp)
+        public virtual void Init(HttpContext httpContext, string controllername, string actionname, IUrlHelper urlHelper)
         {
             this.controllername = controllername;
             this.actionname = actionname;
             this.httpContext = httpContext;
-            this.urlHelper = urlHelperp;
+            this.urlHelper = urlHelper;
         }
 
         public virtual async Task<string> PrepareTrackingScriptsAsync(TrackingCodeCache tr, PageType pageType)

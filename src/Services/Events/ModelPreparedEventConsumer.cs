@@ -35,20 +35,20 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
             if (!products.Any())
                 return;
 
-            var pp = new List<ProductImpression>();
+            var productImpressions = new List<ProductImpression>();
             if (_httpContextAccessor.HttpContext.Items.ContainsKey(TrackingCodeDefaults.HttpContextProducts))
             {
                 if (_httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] != null && _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] is List<ProductImpression>)
                 {
-                    pp = (List<ProductImpression>)_httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts];
+                    productImpressions = (List<ProductImpression>)_httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts];
                 }
             }
 
             foreach (var p in products)
             {
-                if (!pp.Any(a => a.Id == p.Id))
+                if (!productImpressions.Any(a => a.Id == p.Id))
                 {
-                    pp.Add(new ProductImpression()
+                    productImpressions.Add(new ProductImpression()
                     {
                         Id = p.Id,
                         Name = p.Name,
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 }
             }
 
-            _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] = pp;
+            _httpContextAccessor.HttpContext.Items[TrackingCodeDefaults.HttpContextProducts] = productImpressions;
         }
 
         #endregion
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
             }
             else if (model.GetType().Name == "JCarouselModel")
             {
-                IList<ProductOverviewModel> pp = new List<ProductOverviewModel>();
+                IList<ProductOverviewModel> products = new List<ProductOverviewModel>();
                 try
                 {
                     if ((string)model.GetType().GetProperty("DataSourceTypeClass").GetValue(model, null) == "product-grid")
@@ -130,7 +130,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                             var p = (ProductOverviewModel)item.GetType().GetProperty("ProductOverviewModel").GetValue(item, null);
                             if (p != null && p.Id != 0)
                             {
-                                pp.Add(p);
+                                products.Add(p);
                             }
                         }
                     }
@@ -139,9 +139,9 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager
                 {
                 }
 
-                if (pp.Any())
+                if (products.Any())
                 {
-                    AddToProductImpressions(pp);
+                    AddToProductImpressions(products);
                 }
 
                 return Task.CompletedTask;
