@@ -250,7 +250,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             if (trackingCode.ExcludeTax)
                 orderTotal = orderTotal - order.OrderTax;
             if (trackingCode.ExcludeShippingFee)
-                orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
             //returns the order products
             var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
             

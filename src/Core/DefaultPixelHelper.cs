@@ -38,14 +38,14 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             var usCulture = new CultureInfo("en-US");
             analyticsEcommerceDetailScript = analyticsEcommerceDetailScript.Replace("{ORDERID}", order.Id.ToString());
             if (store != null)
-                analyticsEcommerceDetailScript = analyticsEcommerceDetailScript.Replace("{SITE}", store.Url.Replace("http://", "").Replace("/", ""));
+                analyticsEcommerceDetailScript = analyticsEcommerceDetailScript.Replace("{SITE}", store.Url.Replace("https://", "").Replace("http://", "").Replace("/", ""));
 
             var orderTotal = order.OrderTotal;
             if (trackingCode.ExcludeTax)
                 orderTotal -= order.OrderTax;
 
             if (trackingCode.ExcludeShippingFee)
-                orderTotal -= order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal -= trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax;
 
             analyticsEcommerceDetailScript = analyticsEcommerceDetailScript.Replace("{TOTAL}", orderTotal.ToString("0.00", usCulture));
             analyticsEcommerceDetailScript = analyticsEcommerceDetailScript.Replace("{TAX}", order.OrderTax.ToString("0.00", usCulture));
@@ -125,7 +125,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
                 orderTotal -= order.OrderTax;
 
             if (trackingCode.ExcludeShippingFee)
-                orderTotal -= order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal -= trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax;
 
             //add the code according a tracking code to use
             switch (trackingCode.TypeTag)

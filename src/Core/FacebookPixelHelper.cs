@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             }
             if (trackingCode.ExcludeShippingFee)
             {
-                orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
             }
 
             // 重新計算貨幣轉換

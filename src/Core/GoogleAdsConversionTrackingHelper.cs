@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             }
             if (trackingCode.ExcludeShippingFee)
             {
-                orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
             }
 
             var script = new StringBuilder();

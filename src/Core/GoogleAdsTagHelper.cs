@@ -123,7 +123,7 @@ public class GoogleAdsTagHelper : PixelAbstractHelper, IGoogleAdsTagHelper
         if (trackingCode.ExcludeTax)
             orderTotal -= order.OrderTax;
         if (trackingCode.ExcludeShippingFee)
-            orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+            orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
 
         var script = new StringBuilder();
 

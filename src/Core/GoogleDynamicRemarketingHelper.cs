@@ -95,7 +95,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             if (trackingCode.ExcludeTax)
                 orderTotal -= order.OrderTax;
             if (trackingCode.ExcludeShippingFee)
-                orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
 
             var attributeName = string.Format(ORDER_ALREADY_PROCESSED_ATTRIBUTE_NAME, trackingCode.Id, trackingCode.ScriptPosition);
             await _genericAttributeService.SaveAttributeAsync(order, attributeName, true, 0);

@@ -130,7 +130,7 @@ public class GoogleDynamicRemarketingOldHelper : PixelAbstractHelper, IGoogleDyn
         if (trackingCode.ExcludeTax)
             orderTotal -= order.OrderTax;
         if (trackingCode.ExcludeShippingFee)
-            orderTotal = orderTotal - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+            orderTotal = orderTotal - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
 
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         if (orderItems.Any())

@@ -376,7 +376,7 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             }
             if (trackingCode.ExcludeShippingFee)
             {
-                orderTotal -= order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax;
+                orderTotal -= trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax;
             }
 
             var orderTotalInCustomerCurrency = _currencyService.ConvertCurrency(orderTotal, order.CurrencyRate);

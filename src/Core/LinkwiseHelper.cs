@@ -231,7 +231,7 @@ public class LinkwiseHelper : PixelAbstractHelper, ILinkwiseHelper
                 script.AppendLine("});");
 
                 i += 1;
-                noscript.Append($"itemid[{i}]={await GetProductIdForTrackingCodeAsync(trackingCode, item.ProductId)}&amp;itemprice[{i}]={unitPriceInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)}&amp;itemquantity[{i}]={item.Quantity}&amp;itempayout[{i}]=1&amp;");
+                noscript.Append($"itemid[{i}]={await GetProductIdForTrackingCodeAsync(trackingCode, item.ProductId, item.AttributesXml)}&amp;itemprice[{i}]={unitPriceInCustomerCurrency.ToString("0.00", CultureInfo.InvariantCulture)}&amp;itemquantity[{i}]={item.Quantity}&amp;itempayout[{i}]=1&amp;");
             }
 
             var couponPrice = order.OrderDiscount;

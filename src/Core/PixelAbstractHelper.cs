@@ -126,6 +126,8 @@ namespace MelveVo.Plugin.Misc.TrackingCodeManager.Core
             var orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
             decimal totalPrice = 0;
             var shoppingCartTotal = (await orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).shoppingCartTotal;
+            if (shoppingCartTotal.HasValue && excludeTax)
+                shoppingCartTotal -= (await orderTotalCalculationService.GetTaxTotalAsync(cart)).taxTotal;
             if (shoppingCartTotal.HasValue)
             {
                 totalPrice = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shoppingCartTotal.Value, await _workContext.GetWorkingCurrencyAsync());

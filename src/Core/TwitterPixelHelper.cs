@@ -262,7 +262,7 @@ public class TwitterPixelHelper : PixelAbstractHelper, ITwitterPixelHelper
         var total = order.OrderTotal;
         if (trackingCode.ExcludeTax) total -= order.OrderTax;
         if (trackingCode.ExcludeShippingFee)
-            total = total - order.OrderShippingExclTax - order.PaymentMethodAdditionalFeeExclTax;
+            total = total - (trackingCode.ExcludeTax ? order.OrderShippingExclTax + order.PaymentMethodAdditionalFeeExclTax : order.OrderShippingInclTax + order.PaymentMethodAdditionalFeeInclTax);
 
         var orderTotalInCustomerCurrency = _currencyService.ConvertCurrency(total, order.CurrencyRate);
 

@@ -893,6 +893,7 @@ namespace Nop.Services.Orders
         Task<(decimal? shoppingCartTotal, decimal discountAmount, List<Discount> appliedDiscounts, List<object> appliedGiftCards,
             int redeemedRewardPoints, decimal redeemedRewardPointsAmount)> GetShoppingCartTotalAsync(IList<ShoppingCartItem> cart,
             bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true);
+        Task<(decimal taxTotal, SortedDictionary<decimal, decimal> taxRates)> GetTaxTotalAsync(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee = true);
     }
 
     /// <summary>Sums the cart's items at their products' prices; no shipping is chosen here, so the cart has no total yet</summary>
@@ -928,6 +929,14 @@ namespace Nop.Services.Orders
             int redeemedRewardPoints, decimal redeemedRewardPointsAmount)> GetShoppingCartTotalAsync(IList<ShoppingCartItem> cart,
             bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true) =>
             Task.FromResult<(decimal?, decimal, List<Discount>, List<object>, int, decimal)>((null, 0, new List<Discount>(), new List<object>(), 0, 0));
+
+        /// <summary>The tax of the cart's items, the only taxed part of a cart here</summary>
+        public virtual async Task<(decimal taxTotal, SortedDictionary<decimal, decimal> taxRates)> GetTaxTotalAsync(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee = true)
+        {
+            var (_, _, inclTax, _, taxRates) = await GetShoppingCartSubTotalAsync(cart, true);
+            var (_, _, exclTax, _, _) = await GetShoppingCartSubTotalAsync(cart, false);
+            return (inclTax - exclTax, taxRates);
+        }
     }
 
     public interface IOrderReportService

@@ -5,7 +5,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Xunit;
 
@@ -143,20 +145,52 @@ public class StorePageTests : IAsyncLifetime
     [Fact]
     public async Task OrderCompleted_ConversionWrittenOnce()
     {
-        await CreatePublishedAsync(TypeTag.GoogleAdsConversionTracking, "AW-7/label");
+        var conversion = await CreatePublishedAsync(TypeTag.GoogleAdsConversionTracking, "AW-7/label");
+        await CreatePublishedAsync(TypeTag.Linkwise, "LW-4");
+        await CreatePublishedAsync(TypeTag.GoogleUniversalAnalytics, "UA-1");
+        var combination = await _store.InsertAsync(new ProductAttributeCombination { ProductId = _productId, AttributesXml = "<Attributes><Size>L</Size></Attributes>", Sku = "SKU-1-L" });
         var address = await _store.InsertAsync(new Address { Email = "buyer@example.com" });
-        var order = await _store.InsertAsync(new Order { CustomOrderNumber = "N-1", StoreId = 1, CustomerId = TestStore.ADMIN_ID, BillingAddressId = address.Id, CustomerCurrencyCode = "EUR", CurrencyRate = 2, OrderTotal = 30, CreatedOnUtc = DateTime.UtcNow });
-        await _store.InsertAsync(new OrderItem { OrderId = order.Id, ProductId = _productId, Quantity = 2, UnitPriceInclTax = 10.5m, UnitPriceExclTax = 10.5m });
+        var order = await _store.InsertAsync(new Order { CustomOrderNumber = "N-1", StoreId = 1, CustomerId = TestStore.ADMIN_ID, BillingAddressId = address.Id, CustomerCurrencyCode = "EUR", CurrencyRate = 2,
+            OrderTotal = 30, OrderTax = 3, OrderShippingInclTax = 6, OrderShippingExclTax = 5, CreatedOnUtc = DateTime.UtcNow });
+        await _store.InsertAsync(new OrderItem { OrderId = order.Id, ProductId = _productId, Quantity = 2, UnitPriceInclTax = 10.5m, UnitPriceExclTax = 10.5m, AttributesXml = combination.AttributesXml });
+        //the conversion leaves out the shipping with its tax, as the code includes tax
+        var storeUrl = await _store.InScopeAsync(async p =>
+        {
+            conversion.ExcludeShippingFee = true;
+            await p.GetRequiredService<ITrackingCodeService>().UpdateTrackingCodeAsync(conversion);
+            return await SetStoreUrlAsync(p, "https://shop.example.com/");
+        });
 
-        var page = await _admin.PageAsync($"/Checkout/Completed/{order.Id}");
+        string page;
+        try
+        {
+            page = await _admin.PageAsync($"/Checkout/Completed/{order.Id}");
+        }
+        finally
+        {
+            await _store.InScopeAsync(p => SetStoreUrlAsync(p, storeUrl));
+        }
         Assert.Contains("gtag('config', 'AW-7')", page);
         Assert.Contains("gtag('event', 'conversion'", page);
         Assert.Contains("'send_to': 'AW-7/label'", page);
-        Assert.Contains("'value': 60.00", page);
+        Assert.Contains("'value': 48.00", page);
         Assert.Contains("'currency': 'EUR'", page);
+        Assert.Contains($"lw(\"addItem\", {{ id:\"{_productId}_{combination.Id}\"", page);
+        Assert.Contains($"itemid[1]={_productId}_{combination.Id}&amp;", page);
+        Assert.Contains("'affiliation': 'shop.example.com'", page);
 
         page = await _admin.PageAsync($"/Checkout/Completed/{order.Id}");
         Assert.DoesNotContain("'conversion'", page);
+    }
+
+    /// <summary>Sets the store's URL and returns the one it had</summary>
+    private static async Task<string> SetStoreUrlAsync(IServiceProvider provider, string url)
+    {
+        var stores = provider.GetRequiredService<IRepository<Store>>();
+        var store = await stores.GetByIdAsync(1);
+        (url, store.Url) = (store.Url, url);
+        await stores.UpdateAsync(store);
+        return url;
     }
 
     [Fact]
